@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using Application = System.Windows.Forms.Application;
 
 namespace privizo.WinApp
 {

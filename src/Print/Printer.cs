@@ -160,7 +160,7 @@ namespace privizo.WinApp.Print
                     errInfomation = "打印机正在等待打印作业";
                     state = true;
                     break;
-                case PrintQueueStatus.Warming:
+                case PrintQueueStatus.WarmingUp:
                     errInfomation = "打印机正在预热";
                     state = true;
                     break;
