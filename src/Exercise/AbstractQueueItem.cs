@@ -137,7 +137,6 @@ namespace privizo.WinApp.Exercise {
         /// </summary>
         public void Printing() {
             Status = ExerciseQueueItemStatus.Printing;
-            OnPrinted?.Invoke(this);
         }
 
         /// <summary>
