@@ -37,8 +37,8 @@ namespace privizo.WinApp
             var scheduler = new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult();
             Schedule<ExerciseMakeJob>(scheduler, 3);
             Schedule<ExercisePrintJob>(scheduler, 3);
-            Schedule<AnalysisJob>(scheduler, 2);
-            Schedule<AnalysisSaveJob>(scheduler, 2);
+            Schedule<AnalysisJob>(scheduler, 1);
+            Schedule<AnalysisSaveJob>(scheduler, 1);
             scheduler.Start().GetAwaiter().GetResult();
 
             new DirectoryWatcher(Folder.PhoneImageFolder, "PHONE").Run();

@@ -131,10 +131,59 @@ namespace privizo.WinApp.Tests
                 "rundll32.exe shell32.dll,SHHelpShortcuts_RunDLL PrintersFolder",
                 "Explorer.exe http://127.0.0.1/help"
             };
-            AppFixture.Wait(() => _app.ShellLines().Split('\n').Length > 7);
-            var lines = _app.ShellLines().Split('\n');
-            Assert.All(expected, line => Assert.Contains(line, lines));
-            Assert.Equal(2, lines.Count(l => l == "Explorer.exe " + Folder.ExerciseFolder));
+            AppFixture.Wait(() => expected.All(_app.ShellLines().Split('\n').Contains));
+            Assert.Equal(2, _app.ShellLines().Split('\n').Count(l => l == "Explorer.exe " + Folder.ExerciseFolder));
+        }
+
+        [Fact]
+        public void DownloadsSaveWhereTheDialogSaysAndNothingWhenItIsCancelled()
+        {
+            File.Copy(Path.Combine(AppFixture.Root, "src", "Resources", "ScanReport.docx"), Path.Combine(_app.ServerData, "words.docx"), true);
+            var url = _app.ApiUrl + "files/words.docx";
+            var saved = Path.Combine(_app.Work, "saved.docx");
+            var cancelled = Path.Combine(_app.Work, "cancelled.docx");
+            Assert.Equal("success", WithDialog(true, () => _bridge.DownloadDocx(url, saved)));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_app.ServerData, "words.docx")), File.ReadAllBytes(saved));
+            Assert.Equal("", WithDialog(false, () => _bridge.DownloadDocx(url, cancelled)));
+            Assert.False(File.Exists(cancelled));
+
+            var png = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppFixture.Root, "src", "Resources", "loading.png")));
+            Assert.Equal("success", WithDialog(true, () => _bridge.DownlodBase64File("data:image/png;base64," + png, Path.Combine(_app.Work, "picture"))));
+            using (var picture = System.Drawing.Image.FromFile(Directory.GetFiles(_app.Work, "picture-*").Single()))
+            {
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg, picture.RawFormat);
+            }
+
+            Assert.Equal("success", _bridge.OpenCustomWordListFile(url));
+            AppFixture.Wait(() => _app.ShellLines().Contains("Explorer.exe " + Path.GetTempPath() + "words.docx"));
+            Assert.Equal("", _bridge.OpenCustomWordListFile(_app.ApiUrl + "files/missing.docx"));
+        }
+
+        /// <summary>
+        /// Calls a job that asks for a file name, answering the save dialog with Save or Cancel.
+        /// </summary>
+        private static string WithDialog(bool save, Func<string> call)
+        {
+            string result = null;
+            var ui = new Thread(() =>
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 500 };
+                timer.Tick += (sender, e) =>
+                {
+                    var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                    if (dialog != null)
+                    {
+                        timer.Stop();
+                        (save ? dialog.AcceptButton : dialog.CancelButton).PerformClick();
+                    }
+                };
+                timer.Start();
+                result = call();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(30000));
+            return result;
         }
     }
 }
