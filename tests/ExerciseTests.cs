@@ -35,7 +35,8 @@ namespace privizo.WinApp.Tests
             _bridge.PrintLastExercise(1, "print-exercise");
             AppFixture.Wait(() => Items(_bridge.GetMakedExerciseQueues(), "print-exercise").Count == 2);
 
-            var printLog = File.ReadAllText(Path.Combine(_app.ServerData, "print.log"));
+            var printLog = Path.Combine(_app.ServerData, "print.log");
+            string[] PrintLog() => File.Exists(printLog) ? File.ReadAllLines(printLog) : new string[0];
             foreach (var (name, pages, count) in new[] { ("print-exercise", 3, 2), ("print-survey", 1, 1), ("print-special", 2, 1) })
             {
                 var items = Items(_bridge.GetMakedExerciseQueues(), name);
@@ -48,8 +49,8 @@ namespace privizo.WinApp.Tests
                     Assert.StartsWith(Folder.GetExerciseDir(item.GetProperty("studentId").GetInt32(), name), file);
                     Assert.True(File.Exists(Path.Combine(_app.Spool, Path.GetFileName(file))));
                     var report = $"exercise {item.GetProperty("exerciseId").GetInt32()} {Path.GetFileNameWithoutExtension(file)} printed pages={pages} ";
-                    Assert.Equal(count, printLog.Split('\n').Count(line => line.StartsWith(report)));
-                    Assert.Equal(count, printLog.Split('\n').Count(line => line.StartsWith($"exercise {item.GetProperty("exerciseId").GetInt32()} ")));
+                    AppFixture.Wait(() => PrintLog().Count(line => line.StartsWith(report)) == count);
+                    Assert.Equal(count, PrintLog().Count(line => line.StartsWith($"exercise {item.GetProperty("exerciseId").GetInt32()} ")));
                 }
             }
             var last = Items(_bridge.GetMakedExerciseQueues(), "print-exercise");
