@@ -608,11 +608,11 @@ namespace privizo.WinApp
             var queueItem = (sender as AnalysisQueueItem);
             if (queueItem.Successed)
             {
-                BatchStatusList.AddSFail(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
+                BatchStatusList.AddSuccess(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
             }
             else
             {
-                BatchStatusList.AddSuccess(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
+                BatchStatusList.AddSFail(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
             }
         }
 
