@@ -1,5 +1,6 @@
 using privizo.WinApp.Analysis;
 using privizo.WinApp.Settings;
+using privizo.WinApp.Util;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -8,6 +9,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace privizo.WinApp.Tests
@@ -93,14 +95,7 @@ namespace privizo.WinApp.Tests
 
             Assert.Equal("success", _bridge.StartScan(1));
             Assert.True(_bridge.IsScaning());
-            bool counted = false, shown = false;
-            AppFixture.Wait(() =>
-            {
-                counted |= _bridge.GetProcessingQueueCount() > 0;
-                shown |= _bridge.GetCurrentAnalysisImageBase64() != "";
-                return BatchStatusList.GetItems().Count == 5 && !_bridge.IsScaning();
-            });
-            Assert.True(counted && shown);
+            AppFixture.Wait(() => BatchStatusList.GetItems().Count == 5 && !_bridge.IsScaning());
             Assert.Empty(Directory.GetFiles(feeder));
 
             var report = JsonDocument.Parse(_bridge.StopScan(1)).RootElement;
@@ -141,6 +136,44 @@ namespace privizo.WinApp.Tests
             var page = ScanQueue().Single(t => t.GetProperty("file").GetString() == photo);
             Assert.Equal("PHONE", page.GetProperty("device").GetString());
             Assert.Equal(4, page.GetProperty("studentId").GetInt32());
+        }
+
+        /// <summary>
+        /// With the scheduled jobs paused, the test takes AnalysisJob's first step itself, so the page
+        /// stays the one being analysed for as long as the test looks at it.
+        /// </summary>
+        [Fact]
+        public async Task ThePageBeingAnalysedIsCountedAndShown()
+        {
+            var photo = Path.Combine(Folder.PhoneImageFolder, $"shown-{_app.BusinessId}.png");
+            string picture, shown;
+            int counted;
+            AnalysisQueueItem item;
+            await _app.Scheduler.PauseAll();
+            try
+            {
+                AppFixture.Wait(() => !_bridge.IsScaning());
+                Page(photo, MakeExercise(4, 1), 2);
+                using (var page = new Bitmap(photo))
+                using (var thumb = ImageHelper.GetThumbnail(page, 300, 240))
+                {
+                    picture = ImageHelper.ToBase64(thumb);
+                }
+                AppFixture.Wait(() => ScanQueue().Any(t => t.GetProperty("file").GetString() == photo));
+                item = AnalysisQueue.DeQueue();
+                counted = _bridge.GetProcessingQueueCount();
+                shown = _bridge.GetCurrentAnalysisImageBase64();
+                await AnalysisJob.AnalysisAsync(item);
+            }
+            finally
+            {
+                await _app.Scheduler.ResumeAll();
+            }
+            AppFixture.Wait(() => !_bridge.IsScaning());
+            Assert.Equal(photo, item.File);
+            Assert.Equal(1, counted);
+            Assert.Equal(picture, shown);
+            Assert.Equal("", _bridge.GetCurrentAnalysisImageBase64());
         }
 
         [Fact]
