@@ -56,11 +56,7 @@ static class Program
             string file = Path.Combine(dataDir, name);
             if (name.Length == 0 || name.Contains("/") || name.Contains("\\") || name.Contains("..") || !File.Exists(file))
             { Text(ctx, 404, "Not found"); return; }
-            var bytes = File.ReadAllBytes(file);
-            ctx.Response.ContentType = ContentType(name);
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Send(ctx, 200, ContentType(name), File.ReadAllBytes(file));
             return;
         }
         if (req.HttpMethod == "POST" && path == "/func/upload")
@@ -208,19 +204,12 @@ static class Program
     static object Ok(object data) => new { HasError = false, Msg = "", Data = data, ErrorCode = 0, ExtendData = (object)null };
     static object Fail(string msg) => new { HasError = true, Msg = msg, Data = (object)null, ErrorCode = 1, ExtendData = (object)null };
 
-    static void Json(HttpListenerContext ctx, object value)
+    static void Json(HttpListenerContext ctx, object value) => Send(ctx, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value)));
+    static void Text(HttpListenerContext ctx, int status, string text) => Send(ctx, status, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text));
+    static void Send(HttpListenerContext ctx, int status, string contentType, byte[] bytes)
     {
-        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value));
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
-    }
-    static void Text(HttpListenerContext ctx, int status, string text)
-    {
-        var bytes = Encoding.UTF8.GetBytes(text);
         ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "text/plain; charset=utf-8";
+        ctx.Response.ContentType = contentType;
         ctx.Response.ContentLength64 = bytes.Length;
         ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
         ctx.Response.Close();
