@@ -47,7 +47,7 @@ namespace privizo.WinApp.Tests
         public void OpenMainFormClosesTheSignInWindowAndClosingItEndsTheProgram()
         {
             string forms = null;
-            var ui = new Thread(() =>
+            OnUiThread(() =>
             {
                 var signIn = new FrmSignIn();
                 signIn.Show();
@@ -59,9 +59,6 @@ namespace privizo.WinApp.Tests
                 }));
                 System.Windows.Forms.Application.Run();
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(ui.Join(30000));
             Assert.Equal("FrmMain", forms);
         }
 
@@ -165,7 +162,7 @@ namespace privizo.WinApp.Tests
         private static string WithDialog(bool save, Func<string> call)
         {
             string result = null;
-            var ui = new Thread(() =>
+            OnUiThread(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 500 };
                 timer.Tick += (sender, e) =>
@@ -180,10 +177,18 @@ namespace privizo.WinApp.Tests
                 timer.Start();
                 result = call();
             });
+            return result;
+        }
+
+        /// <summary>
+        /// Runs a body on a thread of its own in a single-threaded apartment, as Windows Forms needs.
+        /// </summary>
+        private static void OnUiThread(ThreadStart body)
+        {
+            var ui = new Thread(body);
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(ui.Join(30000));
-            return result;
         }
     }
 }
