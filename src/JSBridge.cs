@@ -78,6 +78,7 @@ namespace privizo.WinApp
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                return ex.Message;
             }
             return "success";
         }
@@ -211,6 +212,10 @@ namespace privizo.WinApp
         /// </summary>
         public void OpenExplorer(string dir)
         {
+            if (!System.IO.Directory.Exists(dir) || !IsPathInsideFolder(Folder.FolderPath, dir))
+            {
+                return;
+            }
             System.Diagnostics.Process.Start("Explorer.exe", dir);
         }
 
@@ -423,6 +428,12 @@ namespace privizo.WinApp
         public string OpenCustomWordListFile(string url)
         {
             var fileName = System.IO.Path.GetFileName(url);
+            // 只打开经 http(s) 下载的 Word 文档，其他文件交给外壳可能被直接运行
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+                || !string.Equals(System.IO.Path.GetExtension(fileName), ".docx", StringComparison.OrdinalIgnoreCase))
+            {
+                return "";
+            }
             var tempFile = System.IO.Path.GetTempPath() + fileName;
             var flag = HttpHelper.HttpDownload(url, tempFile);
             if (flag)

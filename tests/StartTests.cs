@@ -111,6 +111,7 @@ namespace privizo.WinApp.Tests
         public void ShellJobsReachTheShell()
         {
             var existing = Folder.GetExerciseFilePath(71, "explorer", "x.pdf");
+            _bridge.OpenExplorer(_app.Work);
             _bridge.OpenExplorer(Folder.ScanImageFolder);
             _bridge.OpenExerciseExplorer(71, "explorer");
             _bridge.OpenExerciseExplorer(72, "missing");
@@ -130,6 +131,7 @@ namespace privizo.WinApp.Tests
             };
             AppFixture.Wait(() => expected.All(_app.ShellLines().Split('\n').Contains));
             Assert.Equal(2, _app.ShellLines().Split('\n').Count(l => l == "Explorer.exe " + Folder.ExerciseFolder));
+            Assert.DoesNotContain("Explorer.exe " + _app.Work, _app.ShellLines());
         }
 
         [Fact]
@@ -154,6 +156,8 @@ namespace privizo.WinApp.Tests
             Assert.Equal("success", _bridge.OpenCustomWordListFile(url));
             AppFixture.Wait(() => _app.ShellLines().Contains("Explorer.exe " + Path.GetTempPath() + "words.docx"));
             Assert.Equal("", _bridge.OpenCustomWordListFile(_app.ApiUrl + "files/missing.docx"));
+            File.WriteAllText(Path.Combine(_app.ServerData, "tool.exe"), "tool");
+            Assert.Equal("", _bridge.OpenCustomWordListFile(_app.ApiUrl + "files/tool.exe"));
         }
 
         /// <summary>
