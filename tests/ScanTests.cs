@@ -138,6 +138,20 @@ namespace privizo.WinApp.Tests
             Assert.Equal(4, page.GetProperty("studentId").GetInt32());
         }
 
+        [Fact]
+        public void APageThatCannotBeUploadedIsMovedToTheFailedFolder()
+        {
+            var photo = Path.Combine(Folder.PhoneImageFolder, $"empty-{_app.BusinessId}.jpg");
+            File.WriteAllBytes(photo, new byte[0]);
+            var failed = Path.Combine(Folder.ScanImageFolder, "处理失败", DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(photo));
+            AppFixture.Wait(() => File.Exists(failed) && !_bridge.IsScaning());
+            Assert.False(ScanQueue().Single(t => t.GetProperty("file").GetString() == photo).GetProperty("successed").GetBoolean());
+
+            var missing = new AnalysisQueueItem(Path.Combine(Folder.PhoneImageFolder, $"missing-{_app.BusinessId}.jpg"), "PHONE");
+            missing.FileInfo = new FileInfo(missing.File);
+            Assert.True(Task.Run(() => AnalysisJob.AnalysisAsync(missing)).Wait(TimeSpan.FromSeconds(30)));
+        }
+
         /// <summary>
         /// With the scheduled jobs paused, the test takes AnalysisJob's first step itself, so the page
         /// stays the one being analysed for as long as the test looks at it.

@@ -25,6 +25,7 @@ namespace privizo.WinApp.Analysis
             }
             if (!item.FileInfo.Exists)
             {
+                AnalysisQueue.AddComplete(item);
                 return;
             }
             await AnalysisAsync(item);
@@ -44,6 +45,10 @@ namespace privizo.WinApp.Analysis
             {
                 item.Logs.Add($"图片上传到服务器过程中发生错误，错误信息：" + ex.Message);
                 _logger.Error(ex, "图片上传失败：" + ex.Message);
+                item.Successed = false;
+                item.InvokeOnAnalysisComplete();
+                AnalysisQueue.AddComplete(item);
+                item.MoveFile(ex.ToString());
                 return item;
             }
 

@@ -239,7 +239,7 @@ namespace privizo.WinApp.Analysis
                     {
                         Directory.CreateDirectory(fi2.Directory.FullName);
                     }
-                    while (true)
+                    while (System.IO.File.Exists(FileInfo.FullName))
                     {
                         try
                         {
