@@ -41,7 +41,7 @@ namespace privizo.WinApp.Analysis
             var files = Directory.GetFiles(Settings.Folder.ScanImageFolder);
             foreach (var item in files)
             {
-                var ext = Path.GetExtension(item);
+                var ext = Path.GetExtension(item).ToLower();
                 if (_imgExtensions.Contains(ext))
                 {
                     if (!_queueList.Any(t => t.File == item))

@@ -38,7 +38,7 @@ namespace privizo.WinApp.Analysis
                     }
                     try
                     {
-                        var files = Directory.GetFiles(Dir).Where(t => Regex.IsMatch(t, @"\.bmp$|\.jpg$|\.png$|\.jpeg", RegexOptions.IgnoreCase));
+                        var files = Directory.GetFiles(Dir).Where(t => Regex.IsMatch(t, @"\.bmp$|\.jpg$|\.png$|\.jpeg$", RegexOptions.IgnoreCase));
                         foreach (var filePath in files)
                         {
                             var fi = new FileInfo(filePath);
