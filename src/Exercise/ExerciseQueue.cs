@@ -23,9 +23,12 @@ namespace privizo.WinApp.Exercise
 
         public static void EnQueue(AbstractQueueItem item)
         {
-            item.Index = _queueIndex;
-            _queue.Add(item);
-            _queueIndex++;
+            lock (_locker)
+            {
+                item.Index = _queueIndex;
+                _queue.Add(item);
+                _queueIndex++;
+            }
         }
 
         public static AbstractQueueItem DeQueue()
@@ -51,7 +54,11 @@ namespace privizo.WinApp.Exercise
         /// </summary>
         public static AbstractQueueItem GetWaitPrintItem()
         {
-            var items = _queue.OrderBy(t => t.Index).ToList();
+            List<AbstractQueueItem> items;
+            lock (_locker)
+            {
+                items = _queue.OrderBy(t => t.Index).ToList();
+            }
             AbstractQueueItem printItem = null;
             for (int i = 0; i < items.Count; i++)
             {
@@ -85,7 +92,10 @@ namespace privizo.WinApp.Exercise
         /// <returns></returns>
         public static IEnumerable<AbstractQueueItem> GetMaking()
         {
-            return _queue.Where(t => t.Status != ExerciseQueueItemStatus.Printed && t.Status != ExerciseQueueItemStatus.Error).OrderByDescending(t => t.Time);
+            lock (_locker)
+            {
+                return _queue.Where(t => t.Status != ExerciseQueueItemStatus.Printed && t.Status != ExerciseQueueItemStatus.Error).OrderByDescending(t => t.Time).ToList();
+            }
         }
 
         /// <summary>
@@ -94,7 +104,10 @@ namespace privizo.WinApp.Exercise
         /// <returns></returns>
         public static IEnumerable<AbstractQueueItem> GetMaked()
         {
-            return _queue.Where(t => t.Status == ExerciseQueueItemStatus.Printed).OrderByDescending(t => t.Time);
+            lock (_locker)
+            {
+                return _queue.Where(t => t.Status == ExerciseQueueItemStatus.Printed).OrderByDescending(t => t.Time).ToList();
+            }
         }
 
         /// <summary>
@@ -103,7 +116,10 @@ namespace privizo.WinApp.Exercise
         /// <returns></returns>
         public static IEnumerable<AbstractQueueItem> GetError()
         {
-            return _queue.Where(t => t.Status == ExerciseQueueItemStatus.Error).OrderByDescending(t => t.Time);
+            lock (_locker)
+            {
+                return _queue.Where(t => t.Status == ExerciseQueueItemStatus.Error).OrderByDescending(t => t.Time).ToList();
+            }
         }
     }
 
