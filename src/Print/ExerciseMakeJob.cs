@@ -83,6 +83,10 @@ namespace privizo.WinApp.Print
                     queueItem.Info += "，正在下载...";
                     await DownloadExerciseFileAsync(queueItem, exercise.Blob);
                 }
+                else
+                {
+                    throw new Exception("未获取到学案文件地址。");
+                }
             }
             catch (Exception ex)
             {
