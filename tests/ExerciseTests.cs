@@ -66,6 +66,23 @@ namespace privizo.WinApp.Tests
         }
 
         [Fact]
+        public void WithoutThePdfToolAPrintFailsAndIsNotReportedAsPrinted()
+        {
+            var tool = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "PDFtoPrinter.exe");
+            File.Move(tool, tool + ".away");
+            try
+            {
+                _bridge.PrintExercise(2, "print-no-tool", 1, "{}", null);
+                AppFixture.Wait(() => Items(_bridge.GetErrorExerciseQueues(), "print-no-tool").Any());
+            }
+            finally
+            {
+                File.Move(tool + ".away", tool);
+            }
+            Assert.Empty(Items(_bridge.GetMakedExerciseQueues(), "print-no-tool"));
+        }
+
+        [Fact]
         public void AnExerciseWithAFolderIsCopiedThereInsteadOfPrinted()
         {
             var folder = "print-folder-" + _app.BusinessId;
@@ -81,12 +98,12 @@ namespace privizo.WinApp.Tests
             File.WriteAllText(Path.Combine(_app.ServerData, "report.pdf"), "%PDF-1.4\n1 0 obj << /Type /Pages /Kids [2 0 R] >> endobj\n2 0 obj << /Type /Page >> endobj\n");
             var blob = _app.ApiUrl + "files/report.pdf";
             File.Delete(Path.Combine(Folder.EvaluationFolder, "blob-report.pdf"));
-            File.Delete(Path.Combine(Folder.TempFolder, "blob-temp.pdf"));
+            File.Delete(Path.Combine(Folder.TempFolder, "blob temp.pdf"));
             _bridge.DownloadBlobAndPrint($"[{{\"blobUrl\":\"{blob}\",\"fileName\":\"blob-report.pdf\"}},{{\"blobUrl\":\"{blob}\",\"fileName\":\"../blob-escape.pdf\"}}]");
-            _bridge.DownloadBlobAndPrint($"[{{\"blobUrl\":\"{blob}\",\"fileName\":\"blob-temp.pdf\"}}]", "EXERCISE");
-            AppFixture.Wait(() => File.Exists(Path.Combine(_app.Spool, "blob-report.pdf")) && File.Exists(Path.Combine(_app.Spool, "blob-temp.pdf")));
+            _bridge.DownloadBlobAndPrint($"[{{\"blobUrl\":\"{blob}\",\"fileName\":\"blob temp.pdf\"}}]", "EXERCISE");
+            AppFixture.Wait(() => File.Exists(Path.Combine(_app.Spool, "blob-report.pdf")) && File.Exists(Path.Combine(_app.Spool, "blob temp.pdf")));
             Assert.True(File.Exists(Path.Combine(Folder.EvaluationFolder, "blob-report.pdf")));
-            Assert.True(File.Exists(Path.Combine(Folder.TempFolder, "blob-temp.pdf")));
+            Assert.True(File.Exists(Path.Combine(Folder.TempFolder, "blob temp.pdf")));
             Assert.False(File.Exists(Path.Combine(Folder.FolderPath, "blob-escape.pdf")));
             Assert.False(File.Exists(Path.Combine(_app.Spool, "blob-escape.pdf")));
         }

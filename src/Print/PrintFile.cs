@@ -89,10 +89,12 @@ namespace privizo.WinApp.Print {
                     catch (InvalidOperationException nefex) {
                         _logger.Warn("调用进程打印出错", nefex);
                         OnSendPrinterFail?.Invoke(nefex);
+                        return;
                     }
                     catch (Exception err) {
                         _logger.Error(err, "调用进程打印出错。");
                         OnSendPrinterFail?.Invoke(err);
+                        return;
                     }
                 }
                 else {
@@ -101,7 +103,7 @@ namespace privizo.WinApp.Print {
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         FileName = app,
-                        Arguments = File,
+                        Arguments = "\"" + File + "\"",
                         Verb = "runas"
                     };
 
