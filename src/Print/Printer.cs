@@ -90,7 +90,7 @@ namespace privizo.WinApp.Print
                     break;
                 case PrintQueueStatus.None:
                     errInfomation = "未指定状态。";
-                    state = true;
+                    state = false;
                     break;
                 case PrintQueueStatus.NotAvailable:
                     errInfomation = "状态信息不可用";
