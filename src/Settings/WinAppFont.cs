@@ -115,6 +115,10 @@ namespace privizo.WinApp.Settings
             catch (ArgumentException)
             {
             }
+            finally
+            {
+                collection.Dispose();
+            }
             return false;
         }
 
@@ -158,18 +162,15 @@ namespace privizo.WinApp.Settings
                     var destinationPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), info.Name);
                     if (!File.Exists(destinationPath))
                         File.Copy(fontFile, destinationPath, false);
-                    // After AddFontResource, any nonzero last error is only logged as a warning,
-                    // and the profile entry is still written.
-                    AddFontResource(destinationPath);
-                    var error = Marshal.GetLastWin32Error();
-                    if (error != 0)
+                    // A font that AddFontResource does not add is only logged as a warning, and the
+                    // profile entry is still written.
+                    if (AddFontResource(destinationPath) == 0)
                     {
-                        _logger.Warn("字体安装出错：{0}", new Win32Exception(error).Message);
+                        _logger.Warn("字体安装出错：{0}", destinationPath);
                     }
                     // The key is the font name followed by "(TrueType)", and the value is the bare
                     // file name inside the Fonts folder.
-                    WriteProfileString("fonts", fontName + "(TrueType)", info.Name);
-                    error = Marshal.GetLastWin32Error();
+                    var error = WriteProfileString("fonts", fontName + "(TrueType)", info.Name) == 0 ? Marshal.GetLastWin32Error() : 0;
                     if (error != 0)
                     {
                         _logger.Warn("字体安装出错：{0}", new Win32Exception(error).Message);
