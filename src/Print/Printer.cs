@@ -36,13 +36,11 @@ namespace privizo.WinApp.Print
                     if ((mo["Name"].ToString().ToUpperInvariant().IndexOf(strDefaultPrinter.ToUpperInvariant()) > -1))
                     {
                         string strPritWorkOffline = mo["WorkOffline"].ToString().ToUpperInvariant();
-                        const bool falseBool = false;
-                        const bool trueBool = true;
-                        if (strPritWorkOffline.Equals(trueBool.ToString().ToUpperInvariant()))
+                        if (strPritWorkOffline.Equals(bool.TrueString.ToUpperInvariant()))
                         {
-                            return falseBool;
+                            return false;
                         }
-                        return trueBool;
+                        return true;
                     }
                 }
             }
