@@ -416,11 +416,9 @@ namespace privizo.WinApp
         }
         private async void ExerciseQueue_OnPrinted(AbstractQueueItem queueItem)
         {
-            int pc = queueItem.PageCount;
-            var cname = SystemInformation.ComputerName;
             var callback = new ExerciseCallback(queueItem.ExerciseId);
-            callback.ComputerName = cname;
-            callback.PrintPage = pc;
+            callback.ComputerName = SystemInformation.ComputerName;
+            callback.PrintPage = queueItem.PageCount;
             callback.PrintTime = DateTimeOffset.Now;
             await callback.PostPrintInfoAsync();
         }
@@ -451,8 +449,7 @@ namespace privizo.WinApp
         /// <returns></returns>
         public bool IsScaning()
         {
-            var analyzingQueuesCount = AnalysisQueue.GetRuningQueue();
-            return _scaning || analyzingQueuesCount.Any();
+            return _scaning || AnalysisQueue.GetRuningQueue().Any();
         }
 
         /// <summary>
