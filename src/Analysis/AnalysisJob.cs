@@ -104,7 +104,6 @@ namespace privizo.WinApp.Analysis
                 {
                     item.Successed = false;
                     item.InvokeOnAnalysisComplete();
-                    item.OnAnalysisComplete -= null;
 
                     AnalysisQueue.AddComplete(item);
                 }

@@ -59,8 +59,6 @@ namespace privizo.WinApp.Exercise
                     {
                         logger.Error(ex, "回传打印信息出错");
                     }
-
-                    await Task.FromResult(0);
                 }
             }
         }

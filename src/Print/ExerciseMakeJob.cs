@@ -26,7 +26,6 @@ namespace privizo.WinApp.Print
             if (queueItem == null)
             {
                 // 队列中无数据
-                await Task.FromResult(0);
                 return;
             }
 
