@@ -1,4 +1,3 @@
-#nullable disable
 using privizo.WinApp.Entity;
 using privizo.WinApp.Exercise;
 using privizo.WinApp.Settings;

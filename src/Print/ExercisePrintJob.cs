@@ -1,4 +1,3 @@
-#nullable disable
 using privizo.WinApp.Exercise;
 using NLog;
 using Quartz;

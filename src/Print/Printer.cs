@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.Drawing.Printing;
 using System.Management;
