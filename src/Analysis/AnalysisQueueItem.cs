@@ -188,10 +188,10 @@ namespace privizo.WinApp.Analysis
                     }
                     if (!System.IO.File.Exists(fileName))
                     {
-                        var fi2 = new FileInfo(fileName);
-                        if (!Directory.Exists(fi2.Directory.FullName))
+                        var targetFile = new FileInfo(fileName);
+                        if (!Directory.Exists(targetFile.Directory.FullName))
                         {
-                            Directory.CreateDirectory(fi2.Directory.FullName);
+                            Directory.CreateDirectory(targetFile.Directory.FullName);
                         }
                         for (var i = 0; i <= 5 && FileInfo.Exists; i++)
                         {
@@ -234,10 +234,10 @@ namespace privizo.WinApp.Analysis
                 }
                 if (!System.IO.File.Exists(fileName))
                 {
-                    var fi2 = new FileInfo(fileName);
-                    if (!Directory.Exists(fi2.Directory.FullName))
+                    var targetFile = new FileInfo(fileName);
+                    if (!Directory.Exists(targetFile.Directory.FullName))
                     {
-                        Directory.CreateDirectory(fi2.Directory.FullName);
+                        Directory.CreateDirectory(targetFile.Directory.FullName);
                     }
                     while (System.IO.File.Exists(FileInfo.FullName))
                     {

@@ -65,8 +65,8 @@ namespace privizo.WinApp.Exercise
                 var item = items[i];
                 if (!item.IsPrint && item.Status == ExerciseQueueItemStatus.Maked)
                 {
-                    var printedCount = items.Take(i).Where(t => t.Status != ExerciseQueueItemStatus.Error).Where(t => !t.IsPrint).Count();
-                    if (printedCount == 0)
+                    var unprintedCount = items.Take(i).Where(t => t.Status != ExerciseQueueItemStatus.Error).Where(t => !t.IsPrint).Count();
+                    if (unprintedCount == 0)
                     {
                         printItem = item;
                     }

@@ -86,9 +86,9 @@ namespace privizo.WinApp.Print {
                         _logger.Info("使用进程打印文件：{0}", File);
                         PrintByProcess();
                     }
-                    catch (InvalidOperationException nefex) {
-                        _logger.Warn("调用进程打印出错", nefex);
-                        OnSendPrinterFail?.Invoke(nefex);
+                    catch (InvalidOperationException ex) {
+                        _logger.Warn("调用进程打印出错", ex);
+                        OnSendPrinterFail?.Invoke(ex);
                         return;
                     }
                     catch (Exception err) {

@@ -77,8 +77,8 @@ namespace privizo.WinApp.Settings
             {
                 // The comparison is ordinal and case-sensitive, so a family whose reported name
                 // differs in case counts as missing.
-                var f = fonts.Any(t => t.Name == item.Name);
-                if (!f)
+                var installed = fonts.Any(t => t.Name == item.Name);
+                if (!installed)
                 {
                     InstallFont(GetFontFile(item.FileName), item.Name);
                 }

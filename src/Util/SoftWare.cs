@@ -13,7 +13,7 @@ namespace privizo.WinApp.Util
     {
         public static Dictionary<string, string> GetSoftWares()
         {
-            List<RegistryKey> RegKeys = new List<RegistryKey>();
+            List<RegistryKey> rootKeys = new List<RegistryKey>();
             RegistryKey regLocal;
             // On a 64-bit system the local-machine hive is opened in its 64-bit view, so this root
             // is read without redirection to the 32-bit view.
@@ -27,18 +27,18 @@ namespace privizo.WinApp.Util
             }
             // The order of this list decides which root wins when the same name appears in more
             // than one.
-            RegKeys.Add(Microsoft.Win32.Registry.ClassesRoot);
-            RegKeys.Add(Microsoft.Win32.Registry.CurrentConfig);
-            RegKeys.Add(Microsoft.Win32.Registry.CurrentUser);
-            RegKeys.Add(regLocal);
-            RegKeys.Add(Microsoft.Win32.Registry.PerformanceData);
-            RegKeys.Add(Microsoft.Win32.Registry.Users);
+            rootKeys.Add(Microsoft.Win32.Registry.ClassesRoot);
+            rootKeys.Add(Microsoft.Win32.Registry.CurrentConfig);
+            rootKeys.Add(Microsoft.Win32.Registry.CurrentUser);
+            rootKeys.Add(regLocal);
+            rootKeys.Add(Microsoft.Win32.Registry.PerformanceData);
+            rootKeys.Add(Microsoft.Win32.Registry.Users);
 
             Dictionary<string, string> software = new Dictionary<string, string>();
-            string recentUsedKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
-            foreach (RegistryKey regKeys in RegKeys)
+            string uninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+            foreach (RegistryKey rootKey in rootKeys)
             {
-                using (RegistryKey registry = regKeys.OpenSubKey(recentUsedKey))
+                using (RegistryKey registry = rootKey.OpenSubKey(uninstallKey))
                 {
                     // Roots that have no Uninstall key are skipped.
                     if (registry == null ||
@@ -47,15 +47,15 @@ namespace privizo.WinApp.Util
 
                     foreach (var subKeyName in registry.GetSubKeyNames())
                     {
-                        using (RegistryKey recentUsedFileKey = registry.OpenSubKey(subKeyName))
+                        using (RegistryKey programKey = registry.OpenSubKey(subKeyName))
                         {
-                            if (recentUsedFileKey == null)
+                            if (programKey == null)
                                 continue;
 
                             // Missing values fall back to an empty string instead of null, so the
                             // checks below treat them as absent.
-                            string name = recentUsedFileKey.GetValue("DisplayName", "").ToString();
-                            string DisplayVersion = recentUsedFileKey.GetValue("DisplayVersion", "").ToString();
+                            string name = programKey.GetValue("DisplayName", "").ToString();
+                            string DisplayVersion = programKey.GetValue("DisplayVersion", "").ToString();
 
                             // A duplicate name keeps the first version seen. If CurrentUser lists
                             // a name at version 2 and the local machine lists it at 3, the result
