@@ -620,7 +620,7 @@ namespace privizo.WinApp
             }
             else
             {
-                BatchStatusList.AddSFail(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
+                BatchStatusList.AddFail(queueItem.PageId, queueItem.StudentId, queueItem.StudentName, queueItem.StudentClassId);
             }
         }
 

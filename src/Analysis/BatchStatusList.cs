@@ -42,7 +42,7 @@ namespace privizo.WinApp.Analysis
             _items.Add(item);
         }
 
-        public static void AddSFail(string pageId, int studentId, string studentName, int classId)
+        public static void AddFail(string pageId, int studentId, string studentName, int classId)
         {
             var item = new BatchStatusItem()
             {
